@@ -81,7 +81,7 @@ public sealed class Snapshot
     /// Empty turns off the "Same name" match in the network export.
     /// </summary>
     public string Home = "";   // the name the connection was given, the customer's own
-    public (long Ts, int Dbm)[] Recent = Array.Empty<(long Ts, int Dbm)>(); // connection strength over the last few minutes, for the history line
+    public (long Ts, int Rssi)[] Recent = Array.Empty<(long Ts, int Rssi)>(); // connection strength over the last few minutes, for the history line
 }
 
 // What the customer has told us about how they want it to run. The background interval

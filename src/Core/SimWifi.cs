@@ -128,7 +128,7 @@ public sealed class SimWifi : IWifiSource
         return LinkFor(b);
     }
 
-    public (List<Adapter> adapters, string warning) Adapters()
+    public (List<Adapter> adapters, string problem) Adapters()
     {
         var c = Control();
         // Adapter 1 is the machine's ordinary one: 6 GHz capable, joined to

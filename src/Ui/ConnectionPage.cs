@@ -28,7 +28,7 @@ namespace Airwave.Ui
             Height = 190, YMin = -100, YMax = -20, GapSec = 10,
             Format = v => "−" + Math.Abs(v).ToString("0"),
         };
-        private readonly Table _details = new Table(("", 1), ("", 2.6));
+        private readonly Table _details = new Table(("", 1, false), ("", 2.6, false));
         private readonly Border _scale = new Border();
 
         public ConnectionPage()
@@ -115,7 +115,7 @@ namespace Airwave.Ui
             // The window runs from 900 seconds before now to now, the 15 minutes the caption
             // promises; with GapSec at 10, samples more than 10 seconds apart presumably break the
             // line.
-            _chart.Set(recent.Select(r => r.At).ToArray(), d.Now - 900, d.Now,
+            _chart.Set(recent.Select(r => r.Ts).ToArray(), d.Now - 900, d.Now,
                 new ChartSeries { Stroke = Kit.Accent, Values = recent.Select(r => (double)r.Rssi).ToArray(), Fill = false });
             // These reference lines sit on the lower edges of the Good and Weak bands in the
             // scale, so the chart and the scale agree on where each verdict starts.

@@ -26,7 +26,7 @@ public sealed class HistoryPage : PageBase
     {
         // Clearing _loadedFor makes the next Update miss the cache key, so the new range is drawn
         // on the following refresh rather than after the minute turns.
-        _range = Kit.Pills(("Day", 1), ("Week", 7), ("Month", 30), initial: _days, onPick: n => { _days = n; _loadedFor = ""; App.Refresh(); });
+        _range = Kit.Pills([("Day", 1), ("Week", 7), ("Month", 30)], _days, n => { _days = n; _loadedFor = ""; App.Refresh(); });
         var export = Kit.Ghost("Export CSV");
         export.Click += (_, _) => ExportAll();
 

@@ -33,7 +33,7 @@ public static class Kit
         int sum = bssid.Sum(c => (int)c) * 7, last = bssid.Length > 0 ? bssid[^1] : 0;
         return Series[(sum + last) % Series.Length];
     }
-    public static SolidColorBrush Signal(double rssi) => Verdict.Level(rssi) switch { 2 => Good, 1 => Watch, _ => Bad };
+    public static SolidColorBrush Signal(double rssi) => Verdict.Level(rssi) switch { 3 or 2 => Good, 1 => Watch, _ => Bad };
 
     /// <summary>The signal bar: a bar on a track that fills with the level's colour. It needs this app's palette,
     /// so it lives with it.</summary>
@@ -231,8 +231,9 @@ public static class Kit
     /// <summary>The same hue at this strength.</summary>
     public static SolidColorBrush Alpha(SolidColorBrush b, byte a) { var c = b.Color; return B(Color.FromArgb(a, c.R, c.G, c.B)); }
 
-    public static TextBlock T(string text, double size = 13, Brush fg = null, bool bold = false, bool wrap = false) =>
+    public static TextBlock T(string text, double size = 13, Brush fg = null, bool bold = false, bool wrap = false, bool italic = false) =>
         new() { Text = text, FontSize = size, Foreground = fg ?? Fg, FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
+                FontStyle = italic ? FontStyles.Italic : FontStyles.Normal,
                 TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis, TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap };
 
     public static TextBlock Caption(string text) => new()
@@ -422,4 +423,15 @@ public static class Kit
 
     /// <summary>Ask for a scan now.</summary>
     public static Action ScanNow;
+}
+
+/// <summary>Docking in a line, for panels built in one expression. Not in Kit, where Dock already names the
+/// enum.</summary>
+public static class Docking
+{
+    public static T Dock<T>(this T element, System.Windows.Controls.Dock side) where T : FrameworkElement
+    {
+        DockPanel.SetDock(element, side);
+        return element;
+    }
 }

@@ -35,8 +35,8 @@ public sealed class SignalPage : PageBase
     public SignalPage()
     {
         var window = Kit.Pills(
-            ("15 minutes", 15), ("1 hour", 60), ("6 hours", 360), ("24 hours", 1440),
-            cur: 15, onPick: m => { _minutes = m; _sig = ""; App.Refresh(); });
+            [("15 minutes", 15), ("1 hour", 60), ("6 hours", 360), ("24 hours", 1440)],
+            15, m => { _minutes = m; _sig = ""; App.Refresh(); });
 
         var header = new DockPanel();
         var image = Kit.ImageButton(_chart, "airwave-signal");
@@ -74,7 +74,7 @@ public sealed class SignalPage : PageBase
         // for example, a reading at 125 with a 60-second bucket falls in bucket 120.
         int bucket = _minutes >= 360 ? 60 : 1;
         var perNetwork = seen.Select(k => App.Data.Seen(k.Id, from, to)
-            .GroupBy(r => r.Time / bucket * bucket)
+            .GroupBy(r => r.Ts / bucket * bucket)
             .ToDictionary(g => g.Key, g => g.Average(r => r.Rssi))).ToList();
 
         // The shared time axis is the union of every network's buckets, so one network's missing
@@ -139,7 +139,7 @@ public sealed class AdvicePage : PageBase
     /// <summary>
     /// Levels 3 and 2 share one colour, and anything below 1 counts as bad.
     /// </summary>
-    private static Brush Colour(ChannelScore c) => c.Level switch { 3 => Kit.Good, 2 => Kit.Good, 1 => Kit.Watch, _ => Kit.Bad };
+    private static SolidColorBrush Colour(ChannelScore c) => c.Level switch { 3 => Kit.Good, 2 => Kit.Good, 1 => Kit.Watch, _ => Kit.Bad };
 
     public override void Update(LiveData d)
     {
