@@ -152,8 +152,6 @@ public sealed class LineChart : FrameworkElement
                     area.Freeze();
                     dc.DrawGeometry(shade, null, area);
                 }
-                // A lone point between two gaps has no neighbour to join, so it is drawn as a dot.
-                if (points.Count == 1) { dc.DrawEllipse(s.Stroke, null, points[0], 1.8, 1.8); continue; }
                 var line = new StreamGeometry();
                 using (var g = line.Open())
                 {
