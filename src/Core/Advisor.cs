@@ -32,7 +32,9 @@ public static class Advisor
         {
             if (mine is not null && (n.Bssid == mine.Bssid || SameRadio(n, mine))) continue;
             if (radios.Any(r => SameRadio(r, n))) continue; // already counted this radio
-            double overlap = Math.Min(hi, n.High) - Math.Max(lo, n.Low);
+            // 2.4 GHz channels spread 22 MHz, a megahertz past each edge of their 20, so channels
+            // four apart, such as 7 and 11, still touch.
+            double overlap = Math.Min(hi, n.High) - Math.Max(lo, n.Low) + (band == "2.4" ? 2 : 0);
             if (overlap <= 0) continue;
             radios.Add(n);
             // Overlap is measured against the narrower of the two widths and capped at 1. A 20 MHz

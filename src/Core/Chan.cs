@@ -13,6 +13,6 @@ public static class Chan
     /// Any band other than 2.4 and 5 is taken as 6 GHz.
     /// </summary>
     public static int Freq(string band, int channel) => band == "2.4" ? (channel == 14 ? 2484 : 2407 + 5 * channel)
-                                          : band == "5" ? 5000 + 5 * channel : 5950 + 5 * channel;
+                                          : band == "5" ? 5000 + 5 * channel : channel == 2 ? 5935 : 5950 + 5 * channel;
     public static bool Dfs(string band, int channel) => band == "5" && channel is >= 52 and <= 144;
 }

@@ -79,7 +79,7 @@ public static class Demo
             {
                 // Opening then closing straight away works because each outage is the only open
                 // one at that moment.
-                var was = SimWifi.LinkAt(lo, false);
+                var was = SimWifi.LinkAt(lo, away.Any(a => lo >= a.Start && lo <= a.End));
                 db.AddEvent(lo, "disconnect", was.Ssid, was.Bssid, "", "Signal was " + Fmt.Dbm(was.Rssi) + " just before");
                 db.OpenOutage(lo, was.Ssid);
                 db.CloseOutage(hi);

@@ -24,7 +24,8 @@ public static class Export
     {
         // The quote mark is added before the quoting check, so a value that starts with one of
         // these characters and also holds a comma ends up both prefixed and quoted.
-        if (s.Length > 0 && "=+-@".Contains(s[0])) s = "'" + s;   // Excel would read it as a formula
+        // A plain number such as a -60 dBm signal is no formula, and stays a number.
+        if (s.Length > 0 && "=+-@".Contains(s[0]) && !decimal.TryParse(s, out _)) s = "'" + s;   // Excel would read it as a formula
         // A value with none of these characters goes out exactly as it is.
         if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
         return "\"" + s.Replace("\"", "\"\"") + "\"";

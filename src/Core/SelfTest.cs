@@ -197,13 +197,14 @@ public static class SelfTest
         // the local bit, so it drops out and three remain: N1, N2 and N3 on channel 7.
         Check("own guest network is not counted against it", b24.Current?.Others.Count ?? 0, 3);
         // Channel 11 is 25 MHz from channel 6, and 2.4 GHz channels spread 22 MHz, so the networks
-        // on 6 do not reach it. Channel 7 sits 20 MHz away, which also leaves 11 clear.
+        // on 6 do not reach it. Channel 7 sits only 20 MHz away, so N3's edge reaches 11, but that
+        // weighs less than N4 filling channel 1.
         Check("2.4 GHz best channel", b24.Best?.Channel ?? 0, 11); // clear of channel 6's 22 MHz
         Check("2.4 GHz clearly better", b24.ClearlyBetter, true);
         Check("2.4 GHz current rating", b24.Current?.Rating ?? "", "Crowded");
         // Channel 1 hears N4 at -80 dBm, while channel 6 is 25 MHz away and so does not overlap.
         Check("channel 1 hears only the faint one", b24.All.First(c => c.Channel == 1).Others.Count, 1);
-        Check("channel 7 spills onto channel 11? no", b24.All.First(c => c.Channel == 11).Others.Count, 0); // 4 apart
+        Check("channel 7 spills onto channel 11", b24.All.First(c => c.Channel == 11).Others.Count, 1); // 4 apart
 
         // ---------- 5 GHz: block membership and radar twist ----------
         var my5 = Net("Home", "AA:00:00:00:00:02", "5", 44, -55, 80, 42);

@@ -15,6 +15,8 @@ public sealed class ChannelsPage : PageBase
     /// -1 never equals a scan stamp, so the first Update always draws.
     /// </summary>
     private long _shown = -1;
+    // The access point the graphs last highlighted; a drop or a roam redraws them before the next scan.
+    private string _link = "";
 
     public ChannelsPage()
     {
@@ -46,10 +48,11 @@ public sealed class ChannelsPage : PageBase
     public override void Update(LiveData d)
     {
         Snapshot s = d.Snap;
-        // Skips repeated updates for the same scan, but while LastScan is 0 (no scan yet) it
-        // redraws every time.
-        if (s.LastScan == _shown && s.LastScan != 0) return;
+        // Skips repeated updates for the same scan and connection, but while LastScan is 0 (no
+        // scan yet) it redraws every time.
+        if (s.LastScan == _shown && s.LastScan != 0 && _link == (d.Connected ? d.Link.Bssid : "")) return;
         _shown = s.LastScan;
+        _link = d.Connected ? d.Link.Bssid : "";
 
         var missing = new List<string>();
         foreach ((string band, ChannelGraph graph, Border card, TextBlock status) in _bands)

@@ -108,7 +108,8 @@ public sealed class HistoryPage : PageBase
         // open add nothing to the total time, though they still count toward the drop-out number.
         var dropped = outages.Where(o => !o.Open).Sum(o => o.End - Math.Max(o.Start, from));
         _drops.Set(outages.Count.ToString(), outages.Count == 0 ? null : Fmt.Span(dropped) + " without Wi-Fi in all", outages.Count > 0 ? Kit.Watch : null);
-        _roams.Set(events.Count(e => e.Kind == "roam").ToString());
+        // Counted in the database, since the list of events stops at 300.
+        _roams.Set(App.Data.CountEvents("roam", from).ToString());
 
         // Bucket the chart: a minute apiece for a day (then it is nearly the raw readings), 10 minutes
         // for a week, half an hour for a month. Steady however long the window is.

@@ -114,7 +114,7 @@ public sealed class NetworksPage : PageBase
         string q = _search.Text.Trim();
         // The signature covers everything the list depends on; if none of it changed, rebuilding
         // the rows is skipped. A tick change alters the joined ids, so it also triggers a redraw.
-        string sig = $"{s.LastScan}/{s.Networks.Count}/{_sort}/{_desc}/{q}/{s.Link.Bssid}/{s.Home}/{string.Join(",", d.Known.Values.Where(k => k.Ticked).Select(k => k.Id))}";
+        string sig = $"{s.LastScan}/{s.Networks.Count}/{_sort}/{_desc}/{q}/{s.Link.Bssid}/{d.Connected}/{s.Home}/{string.Join(",", d.Known.Values.Where(k => k.Ticked).Select(k => k.Id))}";
         if (sig == _sig) return;
         _sig = sig;
 

@@ -70,8 +70,8 @@ public sealed class JobTests : TestEnv
 
         var samples = Rows("samples.csv");
         Assert.StartsWith("Time,Connected,Network name,", samples[0]);
-        // A leading minus gets the apostrophe too, so a signal goes out as "'-60".
-        Assert.Contains(",Yes,\"Cafe, \"\"Bob\"\"\",AA:00:00:00:00:01,'-60,", samples[1]);
+        // A signal is a number, not a formula: it goes out as -60, with no apostrophe.
+        Assert.Contains(",Yes,\"Cafe, \"\"Bob\"\"\",AA:00:00:00:00:01,-60,", samples[1]);
         Assert.EndsWith(",No,,,,,,,,", samples[2]);
 
         var events = Rows("events.csv");
