@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -124,14 +123,14 @@ namespace Airwave
 
         private void ApplyTheme() => Kit.ApplyTheme(_themeOverride ?? Data.LoadSettings().Theme);
 
-        async System.Threading.Tasks.Task LicenceBackground()
+        async Task LicenceBackground()
         {
             try
             {
                 // Set resets the status age and raises Changed, so listeners see the server's
                 // answer at once.
                 Licensing.Set((await Licensing.Client.RefreshAsync()).Status);
-                await System.Threading.Tasks.Task.Delay(System.TimeSpan.FromSeconds(20));
+                await Task.Delay(TimeSpan.FromSeconds(20));
                 var update = (await Licensing.Client.CheckForUpdateAsync()).Update;
                 if (update != null)
                 {
@@ -142,7 +141,7 @@ namespace Airwave
                 }
             }
             catch (MintUnreachableException) { /* cached answer stays */ }
-            catch (System.Exception ex) { Log.Write("Licence check: " + ex.Message); }
+            catch (Exception ex) { Log.Write("Licence check: " + ex.Message); }
         }
         string? _themeOverride;
 
@@ -173,8 +172,8 @@ namespace Airwave
             _tray = new Forms.NotifyIcon { Text = "Airwave", Visible = true, ContextMenuStrip = menu };
             // ProcessPath can be null or its icon unreadable. The stock application icon stands
             // in.
-            try { _tray.Icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!); }
-            catch { _tray.Icon = System.Drawing.SystemIcons.Application; }
+            try { _tray.Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath!); }
+            catch { _tray.Icon = SystemIcons.Application; }
             _tray.MouseClick += (_, a) =>
             {
                 if (a.Button == Forms.MouseButtons.Left) ShowWindow();
@@ -200,7 +199,7 @@ namespace Airwave
 
         // ---- polling ------------------------------------------------------------------------------
 
-        private readonly DispatcherTimer _timer = new() { Interval = System.TimeSpan.FromSeconds(2) };
+        private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(2) };
         private string _trayKey = "";
         /// <summary>Reads on a worker and draws on the dispatcher. Polls can overlap when a read is
         /// slow, so only one read runs at a time.</summary>
@@ -248,7 +247,7 @@ namespace Airwave
                     Log.Write($"Notification shown: {a.Title} - {a.Message}");
                 }
             }
-            catch (System.Exception ex) { Log.Write("Poll: " + ex.Message); }
+            catch (Exception ex) { Log.Write("Poll: " + ex.Message); }
             finally { _polling = false; if (_again) { _again = false; Poll(); } }
         }
 
@@ -342,7 +341,7 @@ namespace Airwave
                     _trayHandle = hicon;
                 }
             }
-            catch (System.Exception ex) { Log.Write("Tray icon: " + ex.Message); }
+            catch (Exception ex) { Log.Write("Tray icon: " + ex.Message); }
         }
 
         [DllImport("user32.dll")] private static extern bool DestroyIcon(nint handle);
@@ -429,7 +428,7 @@ namespace Airwave
                 // The exported graph is written only under the full licence.
                 if (_window.FirstGraph() is { } g && Licensing.Full) Kit.WritePng(g, Path.Combine(folder, "saved-graph.png"));
             }
-            catch (System.Exception ex) { Log.Write("Screenshots: " + ex); }
+            catch (Exception ex) { Log.Write("Screenshots: " + ex); }
             // This also runs after a caught failure, so a screenshot run always ends the process.
             StopRecorder();
             _window.Quitting = true;

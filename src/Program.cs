@@ -1,7 +1,4 @@
-using System.Windows;
 using Airwave.Core;
-using Airwave.Ui;
-using Mint.Client;
 
 namespace Airwave;
 

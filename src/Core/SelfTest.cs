@@ -51,7 +51,7 @@ public static class SelfTest
     private static Bss Read(int freq, int capability, params byte[][] ies)
     {
         var b = new Bss { Freq = freq, Band = Chan.Band(freq), Channel = Chan.Number(freq), Center = freq };
-        Beacon.Apply(b, System.Linq.Enumerable.SelectMany(ies, x => x).ToArray(), capability);
+        Beacon.Apply(b, ies.SelectMany(x => x).ToArray(), capability);
         return b;
     }
 
@@ -172,7 +172,7 @@ public static class SelfTest
             Beacon.Apply(new Bss { Freq = 2412, Band = "2.4" }, new byte[] { 61 }, 0);
             Check("damaged beacons are survived", true, true);
         }
-        catch (System.Exception e) { Check("damaged beacons are survived", e.GetType().Name, "no exception"); }
+        catch (Exception e) { Check("damaged beacons are survived", e.GetType().Name, "no exception"); }
 
         Check("maker list is bundled", Oui.Count > 30000, true);
         // These two addresses differ only in the locally administered bit (0x3C against 0x3E). The

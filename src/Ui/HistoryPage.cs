@@ -70,10 +70,10 @@ public sealed class HistoryPage : PageBase
             // An end time far beyond any real timestamp, so each export covers every stored row
             // from time zero onward.
             var all = 4611686018427387903L;
-            var n = Export.Samples(App.Data, 0, all, System.IO.Path.Combine(d.FolderName, "airwave-connection.csv"));
-            Export.Events(App.Data, 0, all, System.IO.Path.Combine(d.FolderName, "airwave-events.csv"));
-            Export.Outages(App.Data, 0, all, System.IO.Path.Combine(d.FolderName, "airwave-dropouts.csv"));
-            Export.Measures(App.Data, System.IO.Path.Combine(d.FolderName, "airwave-rooms.csv"));
+            var n = Export.Samples(App.Data, 0, all, Path.Combine(d.FolderName, "airwave-connection.csv"));
+            Export.Events(App.Data, 0, all, Path.Combine(d.FolderName, "airwave-events.csv"));
+            Export.Outages(App.Data, 0, all, Path.Combine(d.FolderName, "airwave-dropouts.csv"));
+            Export.Measures(App.Data, Path.Combine(d.FolderName, "airwave-rooms.csv"));
             _note.Foreground = Kit.Good;
             _note.Text = $"Saved the whole history ({n:N0} readings) as four files.";
         }

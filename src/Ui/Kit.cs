@@ -57,7 +57,7 @@ public static class Kit
         // URLs and ms-settings: addresses need the shell to open them. The returned process handle
         // is released straight away because nothing waits on it.
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose(); }
-        catch (Exception ex) { Airwave.Core.Log.Write("Open link: " + ex.Message); }
+        catch (Exception ex) { Log.Write("Open link: " + ex.Message); }
     }
 
     /// <summary>A "Save image" button for a graph, with a note beside it that says how the save went.</summary>
@@ -218,7 +218,7 @@ public static class Kit
     {
         try
         {
-            using var key = Microsoft.Win32.Registry.CurrentUser
+            using var key = Registry.CurrentUser
                 .OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize");
             // A missing key, a missing value or a non-DWORD value all count as not light.
             return key?.GetValue("AppsUseLightTheme") is int v && v != 0;
@@ -429,7 +429,7 @@ public static class Kit
 /// enum.</summary>
 public static class Docking
 {
-    public static T Dock<T>(this T element, System.Windows.Controls.Dock side) where T : FrameworkElement
+    public static T Dock<T>(this T element, Dock side) where T : FrameworkElement
     {
         DockPanel.SetDock(element, side);
         return element;

@@ -258,7 +258,7 @@ public sealed class SettingsPage : PageBase
         {
             // The presence of the uninstaller marks an installed copy. A copy run from elsewhere
             // never registers itself.
-            if (!System.IO.File.Exists(System.IO.Path.Combine(AppContext.BaseDirectory, "unins000.exe"))) return;
+            if (!File.Exists(Path.Combine(AppContext.BaseDirectory, "unins000.exe"))) return;
             using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Airwave");
             // The marker is written before autostart is enabled, so it happens only once. A user
             // who later turns autostart off is not overridden.

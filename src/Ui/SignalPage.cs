@@ -1,15 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Shapes;
 using Airwave.Core;
-using Panel = System.Windows.Controls.Panel;
-using Button = System.Windows.Controls.Button;
-using ComboBox = System.Windows.Controls.ComboBox;
-using TextBox = System.Windows.Controls.TextBox;
-using Path = System.Windows.Shapes.Path;
-using MessageBox = System.Windows.MessageBox;
-using Brush = System.Windows.Media.Brush;
 
 namespace Airwave.Ui;
 

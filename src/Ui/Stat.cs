@@ -44,7 +44,7 @@ public sealed class Table : Grid
     public Table(params (string Name, double Width, bool Right)[] cols)
     {
         _cols = cols;
-        foreach (var c in cols) ColumnDefinitions.Add(new ColumnDefinition { Width = new System.Windows.GridLength(c.Width, System.Windows.GridUnitType.Star) });
+        foreach (var c in cols) ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(c.Width, GridUnitType.Star) });
         // Starts in the empty state, so it shows the empty message before any data arrives.
         SetRows([]);
     }
@@ -54,7 +54,7 @@ public sealed class Table : Grid
     {
         Children.Clear();
         RowDefinitions.Clear();
-        RowDefinitions.Add(new RowDefinition { Height = System.Windows.GridLength.Auto });
+        RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
         // The header row and its rule are drawn only if some column has a name. Otherwise row 0
         // stays as an empty auto-height row.
@@ -69,7 +69,7 @@ public sealed class Table : Grid
         // The empty message sits in row 1 and spans all columns.
         if (rows.Count == 0)
         {
-            RowDefinitions.Add(new RowDefinition { Height = System.Windows.GridLength.Auto });
+            RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var t = Kit.T(empty, 12.5, Kit.Faint);
             t.Margin = new Thickness(0, 10, 0, 4);
             SetRow(t, 1);
@@ -80,7 +80,7 @@ public sealed class Table : Grid
 
         for (var r = 0; r < rows.Count; r++)
         {
-            RowDefinitions.Add(new RowDefinition { Height = System.Windows.GridLength.Auto });
+            RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             // Cells beyond the column count are ignored, and a short row leaves its trailing
             // columns blank.
             for (var c = 0; c < _cols.Length && c < rows[r].Length; c++)

@@ -176,15 +176,15 @@ public sealed class SurveyPage : PageBase
                 // With no earlier measurement the change is 0 and shown as "–".
                 var diff = before == null ? 0 : latest.Rssi - before.Rssi;
                 var remove = Kit.Glyph("\uE74D", 13, Kit.Faint);
-                remove.Cursor = System.Windows.Input.Cursors.Hand;
+                remove.Cursor = Cursors.Hand;
                 remove.ToolTip = "Delete this spot and its measurements";
                 remove.MouseLeftButtonUp += (_, _) =>
                 {
                     var win = Window.GetWindow(this)!;
                     // g is captured from this rebuild, so the count in the prompt is as of the
                     // last refresh.
-                    if (System.Windows.MessageBox.Show(win, $"Delete \"{g.Key}\" and its {g.Count()} measurement{(g.Count() == 1 ? "" : "s")}?", "Airwave",
-                            System.Windows.MessageBoxButton.OKCancel) != System.Windows.MessageBoxResult.OK) return;
+                    if (MessageBox.Show(win, $"Delete \"{g.Key}\" and its {g.Count()} measurement{(g.Count() == 1 ? "" : "s")}?", "Airwave",
+                            MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
                     App.Data.DeleteSpot(g.Key);
                     _dirty = true;
                     App.Refresh();
