@@ -239,7 +239,7 @@ namespace Airwave
                 _window.OnData(d);
                 UpdateTray(d);
                 // So she gets up to three of them
-                foreach (var a in unshown.Where(a => Licensing.Full && d.Now - a.Ts < 3600).TakeLast(3))
+                foreach (var a in unshown.Where(a => Licensing.Full && d.Now - a.Ts < Time.Hour).TakeLast(3))
                 {
                     _balloonPage = a.Page == "" ? "Networks" : a.Page;
                     _tray?.ShowBalloonTip(10000, a.Title, a.Message,

@@ -32,7 +32,7 @@ public sealed class ChannelScore
         // first.
         var loudest = Others[0];
         // Signals of -67 dBm or stronger count as strong.
-        var close = Others.Count(o => o.Rssi >= -67);
+        var close = Others.Count(o => o.Rssi >= Verdict.Good);
         var kind = SameChannel == Others.Count ? ""
             : SameChannel == 0 ? ", all from neighbouring channels"
             : $", {SameChannel} on the same channel and {Others.Count - SameChannel} spilling over from neighbouring ones";

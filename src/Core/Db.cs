@@ -49,7 +49,7 @@ public sealed class Db : IDisposable
              """);
     }
 
-    public const int SeenKeepSec = 172800;   // seconds of radar blips kept: two days
+    public const int SeenKeepSec = 2 * Time.Day;   // seconds of radar blips kept: two days
 
     public void Dispose() => _c.Dispose();
 

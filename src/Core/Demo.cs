@@ -19,7 +19,7 @@ public static class Demo
         // Fixed seed, so the same day count gives the same history each run.
         var rng = new Random(51);
         // Rounded down to a whole minute so sample timestamps line up with minutes.
-        long now = Fmt.Now / 60 * 60;
+        long now = Fmt.Now / Time.Minute * Time.Minute;
         long start = now - days * Time.Day;
 
         // Drop-outs: a few a week, mostly short, some a few minutes long.
@@ -31,7 +31,7 @@ public static class Demo
             int n = rng.Next(100) < 45 ? rng.Next(1, 3) : 0;
             for (int i = 0; i < n; i++)
             {
-                long at = d + (rng.Next(100) < 70 ? rng.Next(18 * 3600, 23 * 3600) : rng.Next(0, Time.Day));
+                long at = d + (rng.Next(100) < 70 ? rng.Next(18 * Time.Hour, 23 * Time.Hour) : rng.Next(0, Time.Day));
                 // Shifts the evening bias from local clock time to the stored epoch time, using
                 // today's offset.
                 at -= (long)TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalSeconds;
@@ -47,8 +47,8 @@ public static class Demo
         var away = new List<(long Start, long End)>();
         for (long d = start / Time.Day * Time.Day; d < now; d += Time.Day)
         {
-            long at = d + rng.Next(7 * 3600, 15 * 3600);
-            if (at > start) away.Add((at, Math.Min(now - Time.Hour, at + rng.Next(40 * 60, 120 * 60))));
+            long at = d + rng.Next(7 * Time.Hour, 15 * Time.Hour);
+            if (at > start) away.Add((at, Math.Min(now - Time.Hour, at + rng.Next(40 * Time.Minute, 120 * Time.Minute))));
         }
 
         db.Batch(() =>
@@ -99,7 +99,7 @@ public static class Demo
         foreach (var (name, indoor, outdoor) in spots)
         {
             // An outdoor value of 0 means no second visit for that spot.
-            foreach (var (rssi, ts) in new[] { (indoor, now - 9 * Time.Day + rng.Next(3600)), (outdoor, now - 2 * Time.Day + rng.Next(3600)) })
+            foreach (var (rssi, ts) in new[] { (indoor, now - 9 * Time.Day + rng.Next(Time.Hour)), (outdoor, now - 2 * Time.Day + rng.Next(Time.Hour)) })
             {
                 if (rssi == 0) continue;
                 // Weaker spots, below -72 dBm, are measured on the other access point.

@@ -137,7 +137,7 @@ public sealed class Recorder
                 _lastScan = now;
                 scanned = true;
                 db.AddScan(now, _networks);
-                if (now - _lastPrune > 3600) { _lastPrune = now; db.PruneSeen(now); }
+                if (now - _lastPrune > Time.Hour) { _lastPrune = now; db.PruneSeen(now); }
             }
             else
             {
@@ -171,7 +171,7 @@ public sealed class Recorder
                 _recent.RemoveAll(r => r.Ts < now - 900);
             }
 
-            int every = Dev.Fast ? 5 : 60;
+            int every = Dev.Fast ? 5 : Time.Minute;
             // Samples are logged at most once per 60-second bucket; for example now = 125 gives
             // bucket 120.
             long bucket = now / every * every;
@@ -284,7 +284,7 @@ public sealed class Recorder
 
         // Counts disconnects in the hour up to this loss, which already includes this one, so the
         // sentence only appears from the second drop on.
-        long last = db.CountEvents("disconnect", _lostAt - 3600);
+        long last = db.CountEvents("disconnect", _lostAt - Time.Hour);
         string more = last > 1 ? $" That is {last} drop-outs in the last hour." : "";
         db.AddAlert("drop", "Wi-Fi disconnected",
             $"This PC lost its connection to {_lost.Ssid} at {Fmt.Local(_lostAt):HH:mm}.{more}", "History");
@@ -294,7 +294,7 @@ public sealed class Recorder
     {
         // ---- the connection went weak
 
-        int unit = Dev.Fast ? 1 : 60;
+        int unit = Dev.Fast ? 1 : Time.Minute;
         // Hysteresis: the weak timer starts below WeakDbm and only resets at WeakDbm + 3 or above.
         // With WeakDbm -70, readings of -70 to -68 neither start nor reset it.
         if (!link.Connected || link.Rssi >= cfg.WeakDbm + 3)
@@ -332,7 +332,7 @@ public sealed class Recorder
             var last = db.GetState<Mark>("crowd_alert");
             // The crowded state must persist 10 minutes, and the same access point and channel is
             // alerted at most once a day; a new channel or access point alerts sooner.
-            if (cfg.CrowdOn && now - _crowdSince >= 10 * unit && (last == null || last.Key != key || now - last.Ts >= 86400))
+            if (cfg.CrowdOn && now - _crowdSince >= 10 * unit && (last == null || last.Key != key || now - last.Ts >= Time.Day))
             {
                 db.SetState("crowd_alert", new Mark { Key = key, Ts = now });
                 int n = me.Current.Others.Count;

@@ -118,7 +118,7 @@ namespace Airwave.Ui
                 new ChartSeries { Stroke = Kit.Accent, Values = recent.Select(r => (double)r.Rssi).ToArray(), Fill = false });
             // These reference lines sit on the lower edges of the Good and Weak bands in the
             // scale, so the chart and the scale agree on where each verdict starts.
-            _chart.Refs = new List<(double, string)> { (-67, "good"), (-78, "weak") };
+            _chart.Refs = new List<(double, string)> { (Verdict.Good, "good"), (Verdict.Weak, "weak") };
 
             // When no adapter matches AdapterId, the row falls back to a dash instead of failing.
             var adapter = d.Snap.Adapters.FirstOrDefault(a => a.Id == d.Snap.AdapterId);

@@ -69,7 +69,7 @@ public sealed class HistoryPage : PageBase
         {
             // An end time far beyond any real timestamp, so each export covers every stored row
             // from time zero onward.
-            var all = 4611686018427387903L;
+            var all = long.MaxValue >> 2;
             var n = Export.Samples(App.Data, 0, all, Path.Combine(d.FolderName, "airwave-connection.csv"));
             Export.Events(App.Data, 0, all, Path.Combine(d.FolderName, "airwave-events.csv"));
             Export.Outages(App.Data, 0, all, Path.Combine(d.FolderName, "airwave-dropouts.csv"));
@@ -84,7 +84,7 @@ public sealed class HistoryPage : PageBase
     {
         // d.Now is in seconds, so d.Now / 60 changes once a minute; with a one-day range at minute
         // 1000 the key is "1/1000".
-        var key = $"{_days}/{d.Now / 60}";
+        var key = $"{_days}/{d.Now / Time.Minute}";
         // Reloads at most once per clock minute per range: the key holds the range and the minute,
         // so a new minute or a new range forces a reload. Inside five seconds of the last load, a
         // minute rollover alone is skipped as long as the range is unchanged.
@@ -92,7 +92,7 @@ public sealed class HistoryPage : PageBase
         _loadedFor = key;
         _loadedAt = d.Now;
         var to = d.Now;
-        var from = to - _days * 86400L;
+        var from = to - _days * Time.Day;
 
         var all = App.Data.Samples(from, to);
         var connected = all.Where(r => r.Connected).ToList();
@@ -103,7 +103,7 @@ public sealed class HistoryPage : PageBase
             connected.Count == 0 ? null : Verdict.Name(connected.Average(r => r.Rssi)).ToLowerInvariant() + "; lowest " + Fmt.Dbm(connected.Min(r => r.Rssi)),
             connected.Count == 0 ? null : Kit.Signal(connected.Average(r => r.Rssi)));
         _up.Set(all.Count == 0 ? "–" : (100.0 * connected.Count / all.Count).ToString("0.#") + "%",
-            all.Count == 0 ? null : "of the " + Fmt.Span(all.Count * 60L) + " Airwave was watching");
+            all.Count == 0 ? null : "of the " + Fmt.Span(all.Count * Time.Minute) + " Airwave was watching");
         // Outages that began before the window are counted only from its start, and ones still
         // open add nothing to the total time, though they still count toward the drop-out number.
         var dropped = outages.Where(o => !o.Open).Sum(o => o.End - Math.Max(o.Start, from));
@@ -113,7 +113,7 @@ public sealed class HistoryPage : PageBase
 
         // Bucket the chart: a minute apiece for a day (then it is nearly the raw readings), 10 minutes
         // for a week, half an hour for a month. Steady however long the window is.
-        var bucket = _days == 1 ? 60 : _days == 7 ? 600 : 1800;
+        var bucket = _days == 1 ? Time.Minute : _days == 7 ? 10 * Time.Minute : 30 * Time.Minute;
         // Integer division floors each timestamp to the start of its bucket: with 600-second
         // buckets, 1,234 becomes 1,200.
         var grouped = connected.GroupBy(r => r.Ts / bucket * bucket).OrderBy(g => g.Key).ToList();
@@ -121,12 +121,12 @@ public sealed class HistoryPage : PageBase
         // A break longer than two and a half buckets is drawn as a gap rather than bridged by a
         // line.
         _signal.GapSec = _speed.GapSec = bucket * 2.5;
-        _signal.Refs = [(-67, "good"), (-78, "weak")];
+        _signal.Refs = [(Verdict.Good, "good"), (Verdict.Weak, "weak")];
         // With one-minute buckets each point is close to a single reading, so the unnamed "Lowest"
         // series is left empty instead of duplicating the average.
         _signal.Set(xs, from, to,
-            new ChartSeries { Name = bucket > 60 ? "Average" : "", Stroke = Kit.Accent, Values = grouped.Select(g => g.Average(r => r.Rssi)).ToArray() },
-            new ChartSeries { Name = bucket > 60 ? "Lowest" : "", Stroke = Kit.Faint, Values = bucket > 60 ? grouped.Select(g => (double)g.Min(r => r.Rssi)).ToArray() : [] });
+            new ChartSeries { Name = bucket > Time.Minute ? "Average" : "", Stroke = Kit.Accent, Values = grouped.Select(g => g.Average(r => r.Rssi)).ToArray() },
+            new ChartSeries { Name = bucket > Time.Minute ? "Lowest" : "", Stroke = Kit.Faint, Values = bucket > Time.Minute ? grouped.Select(g => (double)g.Min(r => r.Rssi)).ToArray() : [] });
         // RxKbps is divided by 1000 to plot Mbps, matching the chart title.
         _speed.Set(xs, from, to, new ChartSeries { Stroke = Kit.Series[0], Values = grouped.Select(g => g.Average(r => r.RxKbps) / 1000.0).ToArray(), Fill = true });
 

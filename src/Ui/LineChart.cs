@@ -103,7 +103,7 @@ public sealed class LineChart : FrameworkElement
         }
 
         // Five time labels across the span: hours and minutes up to a day, day and month beyond.
-        string when = _to - _from <= 86400 ? "HH:mm" : "d MMM";
+        string when = _to - _from <= Time.Day ? "HH:mm" : "d MMM";
         for (int i = 0; i <= 4; i++)
         {
             long at = _from + (long)(span * i / 4);

@@ -140,7 +140,7 @@ public sealed class SettingsPage : PageBase
         if (!_loaded) return;
         (TextBox Box, int Min, int Max)[] checks =
         [
-            (_open, 5, 300), (_background, 15, 3600),
+            (_open, 5, 300), (_background, 15, Time.Hour),
             (_weakDbm, -95, -40), (_weakMin, 1, 120),
         ];
         // Each value sits at the same index as its entry in checks. Index 2 is the dBm threshold.
@@ -213,7 +213,7 @@ public sealed class SettingsPage : PageBase
         }
         // The About table queries the database, so it refreshes at most once a minute instead of
         // every second. Now is compared in seconds.
-        if (d.Now - _aboutAt < 60) return;
+        if (d.Now - _aboutAt < Time.Minute) return;
         _aboutAt = d.Now;
         var (count, since, events, rooms) = App.Data.Totals();
         _about.SetRows(new[]

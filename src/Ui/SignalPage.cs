@@ -61,10 +61,10 @@ public sealed class SignalPage : PageBase
         if (signature == _sig) return;
         _sig = signature;
 
-        long to = d.Now, from = to - _minutes * 60L;
+        long to = d.Now, from = to - _minutes * Time.Minute;
         // Spans of 6 hours and longer average readings per 60 seconds, shorter spans per second;
         // for example, a reading at 125 with a 60-second bucket falls in bucket 120.
-        int bucket = _minutes >= 360 ? 60 : 1;
+        int bucket = _minutes >= 360 ? Time.Minute : 1;
         var perNetwork = seen.Select(k => App.Data.Seen(k.Id, from, to)
             .GroupBy(r => r.Ts / bucket * bucket)
             .ToDictionary(g => g.Key, g => g.Average(r => r.Rssi))).ToList();
