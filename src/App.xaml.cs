@@ -273,8 +273,8 @@ namespace Airwave
 
             var tip = stopped ? "Airwave  ·  stopped, the trial has ended"
                 : !d.Running ? "Airwave  ·  starting"
-                : d.Snap.Problem is "adapter" or "service" ? "Airwave  ·  no Wi-Fi adapter"
-                : d.Snap.Problem == "location" ? "Airwave  ·  waiting for location access"
+                : d.Snap.Problem is Problem.NoAdapter or Problem.NoService ? "Airwave  ·  no Wi-Fi adapter"
+                : d.Snap.Problem == Problem.Location ? "Airwave  ·  waiting for location access"
                 : !d.Connected ? "Airwave  ·  not connected to Wi-Fi"
                 : $"Airwave  ·  {l.Ssid}  ·  {Fmt.Dbm(l.Rssi)} ({Verdict.Name(l.Rssi).ToLowerInvariant()})";
             // NotifyIcon rejects long tooltip text, so it is cut to 120 characters.

@@ -73,7 +73,7 @@ public static class Program
             {
                 // An empty error from the adapter list still reports as "adapter", so the file
                 // never holds an empty error when no adapter is found.
-                report = new { error = err == "" ? "adapter" : err };
+                report = new { error = err == "" ? Problem.NoAdapter : err };
             }
             else
             {

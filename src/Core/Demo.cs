@@ -68,7 +68,7 @@ public static class Demo
                 if (gone != offline && !out_)
                 {
                     var before = SimWifi.LinkAt(ts, offline);
-                    db.AddEvent(ts, "roam", link.Ssid, link.Bssid, before.Bssid,
+                    db.AddEvent(ts, Ev.Roam, link.Ssid, link.Bssid, before.Bssid,
                         $"{Fmt.Dbm(before.Rssi)} on channel {before.Channel} to {Fmt.Dbm(link.Rssi)} on channel {link.Channel}");
                     offline = gone;
                 }
@@ -80,10 +80,10 @@ public static class Demo
                 // Opening then closing straight away works because each outage is the only open
                 // one at that moment.
                 var was = SimWifi.LinkAt(lo, away.Any(a => lo >= a.Start && lo <= a.End));
-                db.AddEvent(lo, "disconnect", was.Ssid, was.Bssid, "", "Signal was " + Fmt.Dbm(was.Rssi) + " just before");
+                db.AddEvent(lo, Ev.Disconnect, was.Ssid, was.Bssid, "", "Signal was " + Fmt.Dbm(was.Rssi) + " just before");
                 db.OpenOutage(lo, was.Ssid);
                 db.CloseOutage(hi);
-                db.AddEvent(hi, "reconnect", was.Ssid, was.Bssid);
+                db.AddEvent(hi, Ev.Reconnect, was.Ssid, was.Bssid);
             }
         });
 

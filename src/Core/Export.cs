@@ -89,9 +89,9 @@ public static class Export
 
     public static string EventName(string kind) => kind switch
     {
-        "disconnect" => "Disconnected",
-        "reconnect" => "Connected",
-        "roam" => "Moved to another access point",
+        Ev.Disconnect => "Disconnected",
+        Ev.Reconnect => "Connected",
+        Ev.Roam => "Moved to another access point",
         _ => kind,
     };
 

@@ -96,7 +96,7 @@ public sealed class Recorder
         {
             if (_outageOpen) db.CloseOutage(now, "The Wi-Fi adapter went away");
             _prev = null; _outageOpen = false; _lostAt = 0; _firstRead = false; _networks = [];
-            _snap = new Snapshot { Ts = now, Simulated = Source.Simulated, Problem = problem == "" ? "adapter" : problem, Home = _home };
+            _snap = new Snapshot { Ts = now, Simulated = Source.Simulated, Problem = problem == "" ? Problem.NoAdapter : problem, Home = _home };
             return;
         }
 
@@ -148,7 +148,7 @@ public sealed class Recorder
         // Until one scan has been read, or while the source reports a "location" problem, link
         // state is not trusted, so transitions, samples and alerts are skipped and _prev is
         // cleared so the next real reading starts fresh.
-        bool waiting = !_firstRead || _problem == "location";
+        bool waiting = !_firstRead || _problem == Problem.Location;
 
         var link = waiting ? new Link() : Source.Current(adapter.Id);
         if (waiting)
@@ -237,7 +237,7 @@ public sealed class Recorder
                 // A reconnect that arrives before the 6-second mark still records the drop, so
                 // every reconnect after a loss has a matching disconnect.
                 if (!_outageOpen) Dropped(db, cfg);
-                db.AddEvent(now, "reconnect", link.Ssid, link.Bssid, "",
+                db.AddEvent(now, Ev.Reconnect, link.Ssid, link.Bssid, "",
                     link.Ssid == _lost.Ssid ? "" : $"Joined a different network (was on {_lost.Ssid})");
                 db.CloseOutage(now);
                 _outageOpen = false;
@@ -251,20 +251,20 @@ public sealed class Recorder
         // link after sleep or start-up.
         if (!_prev.Connected)
         {
-            db.AddEvent(now, "reconnect", link.Ssid, link.Bssid, "", "Connected");
+            db.AddEvent(now, Ev.Reconnect, link.Ssid, link.Bssid, "", "Connected");
             return;
         }
 
         if (link.Bssid != _prev.Bssid)
         {
             if (link.Ssid == _prev.Ssid) Roamed(db, now, _prev, link);
-            else db.AddEvent(now, "reconnect", link.Ssid, link.Bssid, "", $"Joined a different network (was on {_prev.Ssid})");
+            else db.AddEvent(now, Ev.Reconnect, link.Ssid, link.Bssid, "", $"Joined a different network (was on {_prev.Ssid})");
         }
     }
 
     private void Roamed(Db db, long now, Link from, Link to)
     {
-        db.AddEvent(now, "roam", to.Ssid, to.Bssid, from.Bssid,
+        db.AddEvent(now, Ev.Roam, to.Ssid, to.Bssid, from.Bssid,
             $"{Fmt.Dbm(from.Rssi)} on channel {from.Channel} to {Fmt.Dbm(to.Rssi)} on channel {to.Channel}");
         Log.Write($"Roamed on {to.Ssid}: {from.Bssid} to {to.Bssid}.");
     }
@@ -272,7 +272,7 @@ public sealed class Recorder
     private void Dropped(Db db, Settings cfg)
     {
         // Timestamped at the moment of loss, not when the 6 seconds ran out.
-        db.AddEvent(_lostAt, "disconnect", _lost.Ssid, _lost.Bssid, "", $"Signal was {Fmt.Dbm(_lost.Rssi)} just before");
+        db.AddEvent(_lostAt, Ev.Disconnect, _lost.Ssid, _lost.Bssid, "", $"Signal was {Fmt.Dbm(_lost.Rssi)} just before");
         db.OpenOutage(_lostAt, _lost.Ssid);
         _outageOpen = true;
         Log.Write($"Disconnected from {_lost.Ssid} ({_lost.Bssid}).");
@@ -284,7 +284,7 @@ public sealed class Recorder
 
         // Counts disconnects in the hour up to this loss, which already includes this one, so the
         // sentence only appears from the second drop on.
-        long last = db.CountEvents("disconnect", _lostAt - Time.Hour);
+        long last = db.CountEvents(Ev.Disconnect, _lostAt - Time.Hour);
         string more = last > 1 ? $" That is {last} drop-outs in the last hour." : "";
         db.AddAlert("drop", "Wi-Fi disconnected",
             $"This PC lost its connection to {_lost.Ssid} at {Fmt.Local(_lostAt):HH:mm}.{more}", "History");

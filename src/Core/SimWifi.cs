@@ -150,7 +150,7 @@ public sealed class SimWifi : IWifiSource
         // location=off reports the problem and no networks at all, as a location-blocked scan
         // would.
         if (c.TryGetValue("location", out var loc) && loc == "off")
-            return new() { Problem = "location" };
+            return new() { Problem = Problem.Location };
         var ts = Fmt.Now;
         IEnumerable<Ap> all = Aps;
         if (c.ContainsKey("crowd")) all = all.Concat(Crowd);

@@ -109,7 +109,7 @@ public sealed class HistoryPage : PageBase
         var dropped = outages.Where(o => !o.Open).Sum(o => o.End - Math.Max(o.Start, from));
         _drops.Set(outages.Count.ToString(), outages.Count == 0 ? null : Fmt.Span(dropped) + " without Wi-Fi in all", outages.Count > 0 ? Kit.Watch : null);
         // Counted in the database, since the list of events stops at 300.
-        _roams.Set(App.Data.CountEvents("roam", from).ToString());
+        _roams.Set(App.Data.CountEvents(Ev.Roam, from).ToString());
 
         // Bucket the chart: a minute apiece for a day (then it is nearly the raw readings), 10 minutes
         // for a week, half an hour for a month. Steady however long the window is.
@@ -151,8 +151,8 @@ public sealed class HistoryPage : PageBase
             o.Open ? Fmt.Span(d.Now - o.Start) + " so far" : Fmt.Span(o.End - o.Start), o.Ssid, o.Note }).ToList(),
             (_, col) => col == 2 ? Kit.Watch : col == 0 ? Kit.Fg : Kit.Dim,
             empty: "No drop-outs in this period.");
-        _events.SetRows(events.Select(e => new[] { Fmt.When(e.Ts, d.Now), Export.EventName(e.Kind), e.Ssid, e.Kind == "roam" ? e.FromBssid + " → " + e.Bssid : e.Bssid, e.Note }).ToList(),
-            (row, col) => col == 1 ? events[row].Kind == "disconnect" ? Kit.Watch : events[row].Kind == "roam" ? Kit.Accent : Kit.Good : col == 0 ? Kit.Fg : Kit.Dim,
+        _events.SetRows(events.Select(e => new[] { Fmt.When(e.Ts, d.Now), Export.EventName(e.Kind), e.Ssid, e.Kind == Ev.Roam ? e.FromBssid + " → " + e.Bssid : e.Bssid, e.Note }).ToList(),
+            (row, col) => col == 1 ? events[row].Kind == Ev.Disconnect ? Kit.Watch : events[row].Kind == Ev.Roam ? Kit.Accent : Kit.Good : col == 0 ? Kit.Fg : Kit.Dim,
             empty: "Nothing in this period.");
     }
 

@@ -117,10 +117,10 @@ public static class Kit
         if (s.Problem == "") return null;
         (string head, string why, string link) = s.Problem switch
         {
-            "location" => ("Windows is holding back the list of Wi-Fi networks",
+            Problem.Location => ("Windows is holding back the list of Wi-Fi networks",
                            "This version of Windows only lets apps see nearby Wi-Fi networks while location access is switched on, so turn on Location services (and \"Let desktop apps access your location\") and Airwave carries on by itself.",
                            "Open Location settings"),
-            _ => s.Problem is "service" or "adapter"
+            _ => s.Problem is Problem.NoService or Problem.NoAdapter
                 ? ("No Wi-Fi adapter found",
                    "This PC has no Wi-Fi adapter that Windows can use, or its Wi-Fi service is not running, so there is nothing to listen with. Plug in or switch on a Wi-Fi adapter and Airwave picks it up by itself.",
                    "")
