@@ -50,8 +50,8 @@ public static class Program
         {
             // Demo data is not written without a licence.
             if (!Licensing.Full) return 2;
-            using var db0 = new Db();
-            Log.Write("Demo: " + Demo.Seed(db0, Math.Clamp(days, 1, 60)));
+            using var db = new Db();
+            Log.Write("Demo: " + Demo.Seed(db, Math.Clamp(days, 1, 60)));
             return 0;
         }
 

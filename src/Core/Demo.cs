@@ -53,24 +53,24 @@ public static class Demo
 
         db.Batch(() =>
         {
-            bool offline = false;
+            bool wasAway = false;
             for (long ts = start; ts <= now; ts += Time.Minute)
             {
                 // Drops shorter than 45 seconds leave no gap in the samples but still get events
                 // below. The minus-one-minute start makes a drop that begins between two minutes
                 // cover the sample before it.
-                bool out_ = outages.Any(o => ts >= o.Start - Time.Minute + 1 && ts <= o.End && o.End - o.Start >= 45);
-                bool gone = away.Any(a => ts >= a.Start && ts <= a.End);
-                var link = out_ ? new Link() : SimWifi.LinkAt(ts, gone);
+                bool down = outages.Any(o => ts >= o.Start - Time.Minute + 1 && ts <= o.End && o.End - o.Start >= 45);
+                bool isAway = away.Any(a => ts >= a.Start && ts <= a.End);
+                var link = down ? new Link() : SimWifi.LinkAt(ts, isAway);
                 db.AddSample(ts, link);
 
                 // Each switch between APs.
-                if (gone != offline && !out_)
+                if (isAway != wasAway && !down)
                 {
-                    var before = SimWifi.LinkAt(ts, offline);
+                    var before = SimWifi.LinkAt(ts, wasAway);
                     db.AddEvent(ts, Ev.Roam, link.Ssid, link.Bssid, before.Bssid,
                         $"{Fmt.Dbm(before.Rssi)} on channel {before.Channel} to {Fmt.Dbm(link.Rssi)} on channel {link.Channel}");
-                    offline = gone;
+                    wasAway = isAway;
                 }
             }
 

@@ -249,7 +249,7 @@ public sealed class NativeWifi : IWifiSource
         Marshal.Copy(entry + 40, bssidBytes, 0, 6);
 
         // Read as unsigned and divided by 1000, so a raw 2437000 gives 2437.
-        var reportedKhz = (int)((uint)Marshal.ReadInt32(entry + 92) / 1000);
+        var mhz = (int)((uint)Marshal.ReadInt32(entry + 92) / 1000);
 
         var bss = new Bss
         {
@@ -258,23 +258,23 @@ public sealed class NativeWifi : IWifiSource
             Rssi = Marshal.ReadInt32(entry + 56),
             Quality = Marshal.ReadInt32(entry + 60),
 
-            Freq = reportedKhz,
-            Band = Chan.Band(reportedKhz),
-            Channel = Chan.Number(reportedKhz),
-            Center = reportedKhz,
+            Freq = mhz,
+            Band = Chan.Band(mhz),
+            Channel = Chan.Number(mhz),
+            Center = mhz,
         };
 
         var capability = (ushort)Marshal.ReadInt16(entry + 88);
         // The value at this offset is used as a byte offset from the start of the entry to the IE
         // bytes.
-        var mask = Marshal.ReadInt32(entry + 352);
+        var ieOffset = Marshal.ReadInt32(entry + 352);
         // Clamped to 0..8192 so the copy stays bounded.
-        var length2 = Math.Clamp(Marshal.ReadInt32(entry + 356), 0, 8192);
+        var ieSize = Math.Clamp(Marshal.ReadInt32(entry + 356), 0, 8192);
 
-        var ies = new byte[length2];
+        var ies = new byte[ieSize];
         if (ies.Length > 0)
         {
-            Marshal.Copy(entry + mask, ies, 0, ies.Length);
+            Marshal.Copy(entry + ieOffset, ies, 0, ies.Length);
         }
 
         Beacon.Apply(bss, ies, capability);

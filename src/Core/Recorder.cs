@@ -284,8 +284,8 @@ public sealed class Recorder
 
         // Counts disconnects in the hour up to this loss, which already includes this one, so the
         // sentence only appears from the second drop on.
-        long last = db.CountEvents(Ev.Disconnect, _lostAt - Time.Hour);
-        string more = last > 1 ? $" That is {last} drop-outs in the last hour." : "";
+        long drops = db.CountEvents(Ev.Disconnect, _lostAt - Time.Hour);
+        string more = drops > 1 ? $" That is {drops} drop-outs in the last hour." : "";
         db.AddAlert("drop", "Wi-Fi disconnected",
             $"This PC lost its connection to {_lost.Ssid} at {Fmt.Local(_lostAt):HH:mm}.{more}", "History");
     }

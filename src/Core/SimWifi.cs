@@ -38,16 +38,16 @@ public sealed class SimWifi : IWifiSource
         var salt = ap.Bssid.Sum(c => (int)c) * 31 & 0xFFFF;
         // Wander: a slow lobe plus two faster ones, so live, smoothed and
         // the envelope all have something real to do.
-        double w = 3.2 * Math.Sin(ts / 97.0 + salt) + 1.8 * Math.Sin(ts / 23.0 + salt * 1.7)
+        double wander = 3.2 * Math.Sin(ts / 97.0 + salt) + 1.8 * Math.Sin(ts / 23.0 + salt * 1.7)
                  + 1.1 * Math.Sin(ts / 7.0 + salt * 0.3);
         // Evening dip: the home network fades by up to 5 dB around half past eight.
-        var hod = Fmt.Local(ts).Hour + Fmt.Local(ts).Minute / 60.0;
+        var hour = Fmt.Local(ts).Hour + Fmt.Local(ts).Minute / 60.0;
         // A Gaussian in the hour of day centred on 20.5 with width term 6: at 20:30 it gives the
         // full -5 dB, and at 18:30 about -2.6 dB.
-        double gone = ap.Ssid == Home ? Math.Exp(-Math.Pow(hod - 20.5, 2) / 6.0) * -5 : 0;
+        double dip = ap.Ssid == Home ? Math.Exp(-Math.Pow(hour - 20.5, 2) / 6.0) * -5 : 0;
         // Base plus wander plus dip, rounded; for Aps[0] at base -52, the wander of up to about
         // ±6.1 dB keeps it roughly between -58 and -46.
-        return (int)Math.Round(ap.Base + w + gone);
+        return (int)Math.Round(ap.Base + wander + dip);
     }
 
     static Bss Make(Ap ap, long ts)
