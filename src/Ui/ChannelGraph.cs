@@ -73,16 +73,16 @@ public sealed class ChannelGraph : FrameworkElement
         // and a frequency falling between segments snaps to the nearer segment edge.
         double left = Text("−95", Kit.Dim).Width + 12, right = w - 8;
         var segs = Segments();
-        const double edge = 14, top = 22; double bottom = h - 24;               // the bottom gutter carries the channel labels, so a blob can never run into (or hide behind) them
+        const double gap = 14, top = 22; double bottom = h - 24;               // the bottom gutter carries the channel labels, so a blob can never run into (or hide behind) them
         double axis = right - left, ph = bottom - top;
         // Pixels per MHz after the fixed 14 px gaps are taken out. With three 5 GHz segments the
-        // 14 px edge appears twice.
-        double perMhz = (axis - edge * (segs.Length - 1)) / segs.Sum(s => s.Hi - s.Lo);
+        // 14 px gap appears twice.
+        double perMhz = (axis - gap * (segs.Length - 1)) / segs.Sum(s => s.Hi - s.Lo);
         double X(double f) { double x = left; for (int i = 0; i < segs.Length; i++) { var (a, b) = segs[i]; bool last = i == segs.Length - 1;
             // A frequency inside segment i maps linearly, clamped to 30 MHz past either edge. One
             // in a gap snaps to segment i's right edge when nearer to it; otherwise the loop moves
             // on and the next segment's clamp pulls it to that left edge.
-            if (f <= b || last) return x + (Math.Clamp(f, a - 30, b + 30) - a) * perMhz; if (f < segs[i + 1].Lo && f - b < segs[i + 1].Lo - f) return x + (b - a) * perMhz; x += (b - a) * perMhz + edge; }
+            if (f <= b || last) return x + (Math.Clamp(f, a - 30, b + 30) - a) * perMhz; if (f < segs[i + 1].Lo && f - b < segs[i + 1].Lo - f) return x + (b - a) * perMhz; x += (b - a) * perMhz + gap; }
             return x; }
         // −95 dBm sits on the bottom edge and −25 dBm on the top edge; values outside that range
         // are pinned to those edges.
@@ -133,14 +133,14 @@ public sealed class ChannelGraph : FrameworkElement
             var color = fg ? Kit.Accent : Kit.SeriesFor(n.Bssid);
             double l = X(n.Low), r = X(n.High), y = Y(n.Rssi);
             // Example: a blob 50 px wide gets 8 px shoulders; 100 px or more caps them at 16 px.
-            double shr = Math.Min((r - l) * 0.16, 16);          // very narrow sides — enough to soften the corners, not enough to read as a rounded rectangle
+            double shoulder = Math.Min((r - l) * 0.16, 16);          // very narrow sides — enough to soften the corners, not enough to read as a rounded rectangle
             var blob = new StreamGeometry();
             using (var g = blob.Open())
             {
                 g.BeginFigure(new Point(l, bottom), true, false);
-                g.BezierTo(new Point(l + shr * 0.5, bottom), new Point(l + shr * 0.5, y), new Point(l + shr, y), true, true);
-                g.LineTo(new Point(r - shr, y), true, true);
-                g.BezierTo(new Point(r - shr * 0.5, y), new Point(r - shr * 0.5, bottom), new Point(r, bottom), true, true);
+                g.BezierTo(new Point(l + shoulder * 0.5, bottom), new Point(l + shoulder * 0.5, y), new Point(l + shoulder, y), true, true);
+                g.LineTo(new Point(r - shoulder, y), true, true);
+                g.BezierTo(new Point(r - shoulder * 0.5, y), new Point(r - shoulder * 0.5, bottom), new Point(r, bottom), true, true);
             }
             // Freezing the geometry after it is built lets WPF skip change tracking on a shape
             // drawn once per render.

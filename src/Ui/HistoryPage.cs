@@ -141,9 +141,9 @@ public sealed class HistoryPage : PageBase
         var worstHour = byHour.Count >= 2 ? byHour.MinBy(p => p.Value).Key : -1;
         _hours.Set(buckets, bestHour, worstHour);
         var dropsByHour = outages.GroupBy(o => Fmt.Local(o.Start).Hour).ToDictionary(g => g.Key, g => g.Count());
-        string Tip(int h) => dropsByHour.TryGetValue(h, out var n) ? $", {n} drop-out{(n == 1 ? "" : "s")}" : "";
+        string DropsAt(int h) => dropsByHour.TryGetValue(h, out var n) ? $", {n} drop-out{(n == 1 ? "" : "s")}" : "";
         _hoursText.Text = bestHour < 0 ? "Best and worst hours appear once there are readings from at least two different hours of the day."
-            : $"Best hour: {Hour(bestHour)}, averaging {Fmt.Dbm(byHour[bestHour])}{Tip(bestHour)}.  Worst hour: {Hour(worstHour)}, averaging {Fmt.Dbm(byHour[worstHour])}{Tip(worstHour)}."
+            : $"Best hour: {Hour(bestHour)}, averaging {Fmt.Dbm(byHour[bestHour])}{DropsAt(bestHour)}.  Worst hour: {Hour(worstHour)}, averaging {Fmt.Dbm(byHour[worstHour])}{DropsAt(worstHour)}."
               + (dropsByHour.Count > 0 ? $"  Most drop-outs start around {dropsByHour.MaxBy(p => p.Value).Key:00}:00." : "");
 
         // Only the first 200 drop-outs are listed to keep the table bounded.

@@ -66,7 +66,7 @@ public static class Kit
         var note = T("", 12, Dim);
         var save = Ghost("Save image");
         save.Click += (_, _) => SaveImage(graph, name, note);
-        var row = Line_(12, save, note);
+        var row = Across(12, save, note);
         row.HorizontalAlignment = HorizontalAlignment.Right;
         return row;
     }
@@ -293,7 +293,7 @@ public static class Kit
 
     public static Grid Row(params UIElement[] kids) => Row(14, null, kids);
 
-    public static StackPanel Line_(double gap, params UIElement[] kids)
+    public static StackPanel Across(double gap, params UIElement[] kids)
     {
         var p = new StackPanel { Orientation = Orientation.Horizontal };
         for (int i = 0; i < kids.Length; i++)

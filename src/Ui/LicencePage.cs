@@ -37,14 +37,14 @@ public sealed class LicencePage : PageBase
         _keyCard = Kit.Titled("Licence key", Kit.Stack(10,
             Kit.T("Enter the licence key you were sent after buying Airwave. This PC then keeps scanning, logging and alerting.",
                 12.5, Kit.Dim, wrap: true),
-            Kit.Line_(10, _key, _activate),
+            Kit.Across(10, _key, _activate),
             _result));
-        _updateCard = Kit.Titled("Update", Kit.Stack(10, _update, Kit.Line_(12, _install, _installNote)));
+        _updateCard = Kit.Titled("Update", Kit.Stack(10, _update, Kit.Across(12, _install, _installNote)));
         Content = Kit.Stack(14,
             Kit.Titled("Licence", Kit.Stack(6, _state, _message, _version)),
             _updateCard,
             _keyCard,
-            Kit.Line_(12, _buy, _manage));
+            Kit.Across(12, _buy, _manage));
 
         // An answer from the licence server, or a key entered here, redraws the page at once.
         Licensing.Changed += Redraw;

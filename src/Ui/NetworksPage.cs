@@ -91,7 +91,7 @@ public sealed class NetworksPage : PageBase
         _header.Margin = new Thickness(8, 0, 8, 0);
 
         Content = Kit.Stack(14,
-            Kit.Bar(Kit.Line_(12, box, scan, _count), export, _note),
+            Kit.Bar(Kit.Across(12, box, scan, _count), export, _note),
             Kit.Card(Kit.Stack(0, _header, new Border { Height = 1, Background = Kit.Line }, _rows), 16),
             Kit.T("Tick a network to follow it on the Signal page. Airwave only listens: it never connects to, probes or tests a network. Signal is what this PC's adapter hears from where it sits.", 12, Kit.Faint, italic: true));
     }
@@ -198,7 +198,7 @@ public sealed class NetworksPage : PageBase
 
         At(Kit.T(b.Bssid, 12, Kit.Dim), 2);
         TextBlock q = Kit.T(b.Quality + "%", 12, Kit.Faint);
-        At(Kit.Line_(8, Kit.SignalBar(b.Rssi, 58), Kit.T(Fmt.Dbm(b.Rssi), 12.5), q), 3);
+        At(Kit.Across(8, Kit.SignalBar(b.Rssi, 58), Kit.T(Fmt.Dbm(b.Rssi), 12.5), q), 3);
         At(Kit.T(b.Channel.ToString(), 12.5), 4);
         At(Kit.T(Kit.BandName(b.Band), 12.5, Kit.Dim), 5);
         At(Kit.T(b.Width + " MHz", 12.5, Kit.Dim), 6);

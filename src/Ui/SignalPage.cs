@@ -89,7 +89,7 @@ public sealed class SignalPage : PageBase
 
             string ssid = k.Ssid == "" ? "hidden network" : k.Ssid;
             var now = snap.Networks.FirstOrDefault(n => n.Bssid == k.Bssid);
-            var entry = Kit.Line_(7, Kit.Dot(brush, 9),
+            var entry = Kit.Across(7, Kit.Dot(brush, 9),
                 Kit.T(ssid + $"  ·  ch {k.Channel}  ·  " + (now == null ? "not heard now" : Fmt.Dbm(now.Rssi)), 12.5, mine ? Kit.Fg : Kit.Dim, bold: mine));
             entry.Margin = new Thickness(0, 0, 22, 4);
             entry.ToolTip = k.Bssid;
@@ -172,7 +172,7 @@ public sealed class AdvicePage : PageBase
             if (a.Current is { } cur && a.Mine is { } mine)
             {
                 bool mineInUse = d.Connected && mine.Bssid == d.Link.Bssid;
-                widgets.Add(Kit.Line_(10,
+                widgets.Add(Kit.Across(10,
                     Kit.T(mine.Name + " is on channel " + cur.Label, 14),
                     Kit.Tag(cur.Rating, Colour(cur)),
                     Kit.T(mineInUse ? "the access point this PC is using" : "not the band this PC is using now", 12, Kit.Faint)));
@@ -192,7 +192,7 @@ public sealed class AdvicePage : PageBase
                     : a.ClearlyBetter ? $"Worth trying: channel {best.Label}"
                     : $"Best alternative: channel {best.Label}, but not by enough to bother";
 
-                var line = Kit.Line_(10, Kit.T(verdict, 14, a.ClearlyBetter ? Kit.Accent : null, bold: true));
+                var line = Kit.Across(10, Kit.T(verdict, 14, a.ClearlyBetter ? Kit.Accent : null, bold: true));
                 // When the best channel is the current one, its rating tag is already on the line
                 // above.
                 if (!sameAsCurrent) line.Children.Add(Kit.Tag(best.Rating, Colour(best)));

@@ -51,7 +51,7 @@ public sealed class SurveyPage : PageBase
             Kit.Titled("Measure a spot", Kit.Stack(10,
                 Kit.T("Take the PC to a spot, give the spot a name, and press Measure. Airwave reads the signal " +
                       "once a second for 30 seconds and saves the average. Keep the PC still while it measures.", 12.5, Kit.Dim, false, true),
-                Kit.Line_(10, _name, _measure),
+                Kit.Across(10, _name, _measure),
                 _spots, _track, _status)),
             Kit.Card(Kit.Stack(10,
                 Kit.Bar(Kit.Caption("Spots compared"), exp, _note),
@@ -192,7 +192,7 @@ public sealed class SurveyPage : PageBase
                 var row = new UIElement[]
                 {
                     Kit.T(g.Key, 13, bold: true),
-                    Kit.Line_(8, Kit.SignalBar((int)latest.Rssi, 58), Kit.T(Fmt.Dbm(latest.Rssi), 12.5),
+                    Kit.Across(8, Kit.SignalBar((int)latest.Rssi, 58), Kit.T(Fmt.Dbm(latest.Rssi), 12.5),
                         Kit.T(Fmt.When(latest.Ts, d.Now), 11.5, Kit.Faint)),
                     Kit.T(Verdict.Name(latest.Rssi), 12.5, Kit.Signal(latest.Rssi), bold: true),
                     Kit.T(before == null ? "–" : Fmt.Dbm(before.Rssi) + ", " + Fmt.When(before.Ts, d.Now), 12.5, Kit.Dim),
