@@ -73,7 +73,7 @@ namespace Airwave
                 new Thread(() =>
                 {
                     while (show.WaitOne())
-                        Dispatcher.BeginInvoke((Action)ShowWindow);
+                        Dispatcher.BeginInvoke(ShowWindow);
                 }) { IsBackground = true }.Start();
 
             // Data must exist before ApplyTheme, which reads the saved theme from it.
@@ -85,7 +85,7 @@ namespace Airwave
             if (themeAt >= 0 && themeAt + 1 < e.Args.Length) _themeOverride = e.Args[themeAt + 1];
             ApplyTheme();
             SystemEvents.UserPreferenceChanged += (_, _) =>
-                Dispatcher.BeginInvoke((Action)ApplyTheme);
+                Dispatcher.BeginInvoke(ApplyTheme);
             _window = new MainWindow();
             // Wired before any page can ask for a scan.
             Kit.ScanNow = Rec.Wake;
@@ -99,10 +99,9 @@ namespace Airwave
             // Record from here on: the window or tray being closed never pauses it.
             StartRecorder();
 
-            var shot = Array.IndexOf(e.Args, "--shot");
             // A screenshot run returns here, so no tray, timer or power hook is set up. UpdateTray
             // then does nothing because _tray stays null.
-            if (shot >= 0 && shot + 1 < e.Args.Length) { Screenshots(e.Args[shot + 1]); return; }
+            if (shotAt >= 0 && shotAt + 1 < e.Args.Length) { Screenshots(e.Args[shotAt + 1]); return; }
 
             // Laptop wakes: probe at once rather than making her wait out a full interval
             SystemEvents.PowerModeChanged += (_, a) =>

@@ -245,7 +245,7 @@ public sealed class Db : IDisposable
 
     public List<(long Ts, int Rssi)> Seen(long bssId, long from, long to) => Query(
         "SELECT ts, rssi FROM seen WHERE bss_id = @id AND ts >= @from AND ts <= @to ORDER BY ts",
-        r => ((long)r.GetInt64(0), (int)r.GetInt32(1)), ("@id", bssId), ("@from", from), ("@to", to));
+        r => (r.GetInt64(0), r.GetInt32(1)), ("@id", bssId), ("@from", from), ("@to", to));
 
     // ── measurements ──────────────────────────────────────────────────
     public void AddMeasure(Measure m) => Exec(

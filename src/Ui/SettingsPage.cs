@@ -32,7 +32,7 @@ public sealed class SettingsPage : PageBase
             el.VerticalAlignment = VerticalAlignment.Center;
             el.Margin = new Thickness(0, 0, 8, 0);
             sp.Children.Add(el);
-        };
+        }
         return sp;
     }
 

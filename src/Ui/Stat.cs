@@ -85,15 +85,13 @@ public sealed class Table : Grid
             // columns blank.
             for (var c = 0; c < _cols.Length && c < rows[r].Length; c++)
             {
-                var bold = false;
-                var size = 12.5;
                 Brush? ink = color?.Invoke(r, c);
                 // When color returns null or is absent, the first column uses foreground ink and
                 // the others use dim ink.
                 ink ??= c == 0 ? Kit.Fg : Kit.Dim;
                 // Data row r goes in grid row r + 1, below the header row. Only columns after the
                 // first wrap.
-                Add(Kit.T(rows[r][c], size, ink, bold, wrap && c > 0), r + 1, c, 7, 0);
+                Add(Kit.T(rows[r][c], 12.5, ink, false, wrap && c > 0), r + 1, c, 7, 0);
             }
         }
     }
