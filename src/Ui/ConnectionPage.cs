@@ -112,7 +112,7 @@ namespace Airwave.Ui
 
             var recent = d.Snap.Recent;
             // The window runs from 900 seconds before now to now, the 15 minutes the caption
-            // promises; with GapSec at 10, samples more than 10 seconds apart presumably break the
+            // promises; with GapSec at 10, samples more than 10 seconds apart break the
             // line.
             _chart.Set(recent.Select(r => r.Ts).ToArray(), d.Now - 900, d.Now,
                 new ChartSeries { Stroke = Kit.Accent, Values = recent.Select(r => (double)r.Rssi).ToArray(), Fill = false });
