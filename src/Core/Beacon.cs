@@ -53,11 +53,11 @@ public static class Beacon
                             int p = 6;
                             // Optional fields before the 6 GHz block move its offset: 6 fixed
                             // bytes, plus 3 and 1 when their flags are set.
-                            if ((control & 0x0004000) != 0) p += 3;             // VHT Operation Information present
-                            if ((control & 0x0008000) != 0) p += 1;             // co-hosted BSS indicator
+                            if ((control & 0x004000) != 0) p += 3;              // VHT Operation Information present
+                            if ((control & 0x008000) != 0) p += 1;              // co-hosted BSS indicator
                             // Without the 6 GHz operation block the HE width stays -1 and the
                             // later width logic skips HE.
-                            if ((control & 0x0020000) == 0 || x.Length < p + 5) break; // 6 GHz Operation Information
+                            if ((control & 0x020000) == 0 || x.Length < p + 5) break; // 6 GHz Operation Information
                             heWidth = x[p + 1] & 3; he0 = x[p + 2]; he1 = x[p + 3];
                         }
                         else if (ext == 108) eht = true;                        // EHT Capabilities

@@ -113,7 +113,7 @@ public sealed class SimWifi : IWifiSource
         if (c.ContainsKey("disconnected") || adapterId == "sim-2") return null;
         // ap=2 picks the home network's second 5 GHz radio on channel 149, and anything else picks
         // the one on 44.
-        return c.TryGetValue("ap", out var w) && w == "2" ? Aps[2] : Aps[1];
+        return c.TryGetValue("ap", out var ap) && ap == "2" ? Aps[2] : Aps[1];
     }
 
     public Link Current(string adapterId)

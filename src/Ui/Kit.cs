@@ -314,13 +314,13 @@ public static class Kit
     /// before the tags would be pushed off the edge.</summary>
     public static DockPanel Named(TextBlock name, IEnumerable<UIElement> tags)
     {
-        var accent = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-        foreach (var t in tags) accent.Children.Add(t);
+        var tagRow = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+        foreach (var t in tags) tagRow.Children.Add(t);
         var row = new DockPanel { HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 12, 0) };
-        DockPanel.SetDock(accent, Dock.Right);
+        DockPanel.SetDock(tagRow, Dock.Right);
         // The tags are docked first, so the name, added last, fills the remaining space and is
         // trimmed before the tags are pushed out.
-        row.Children.Add(accent);
+        row.Children.Add(tagRow);
         name.VerticalAlignment = VerticalAlignment.Center;
         // When the name is cut with an ellipsis, the tooltip still shows it in full.
         name.ToolTip = name.Text;

@@ -43,8 +43,8 @@ public sealed class SurveyPage : PageBase
         _measure.Click += async (_, _) => await Measure();
         _name.KeyDown += async (_, e) => { if (e.Key == Key.Enter) await Measure(); };
 
-        var exp = Kit.Ghost("Export CSV");
-        exp.Click += (_, _) => Kit.RunExport(_note, "airwave-rooms", "measurements", f => Export.Measures(App.Data, f));
+        var export = Kit.Ghost("Export CSV");
+        export.Click += (_, _) => Kit.RunExport(_note, "airwave-rooms", "measurements", f => Export.Measures(App.Data, f));
 
         _track.Child = _progress;
         Content = Kit.Stack(14,
@@ -54,7 +54,7 @@ public sealed class SurveyPage : PageBase
                 Kit.Across(10, _name, _measure),
                 _spots, _track, _status)),
             Kit.Card(Kit.Stack(10,
-                Kit.Bar(Kit.Caption("Spots compared"), exp, _note),
+                Kit.Bar(Kit.Caption("Spots compared"), export, _note),
                 _compare,
                 Kit.T("Measure a spot again after moving the router or changing its channel: the change column " +
                       "shows whether it helped. A difference of 3 dBm or less is within normal wobble.", 12, Kit.Faint, false, true)), 16),
